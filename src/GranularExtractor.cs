@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -68,109 +69,115 @@ namespace audGranularExtractor
 
                 audLoopDefinition currentLoopDefinition = new audLoopDefinition();
 
-                while ((line = reader.ReadLine()) != null)
+                try
                 {
-                    //If a break line is found, move onto next section
-                    if(line.Contains("<grainData>"))
+                    while ((line = reader.ReadLine()) != null)
                     {
-                        bGrainDataParse = true;
-                    }
-                    else if(line.Contains("</grainData>"))
-                    {
-                        bGrainDataParse = false;
-                    }
+                        //If a break line is found, move onto next section
+                        if(line.Contains("<grainData>"))
+                        {
+                            bGrainDataParse = true;
+                        }
+                        else if(line.Contains("</grainData>"))
+                        {
+                            bGrainDataParse = false;
+                        }
 
-                    // This chain is separate from the grainData checks, so a grain tag and a loop
-                    // tag on the same line are both seen.
-                    if (line.Contains("<loopDefinitions>"))
-                    {
-                        bLoopDataParse = true;
-                    }
-                    else if (line.Contains("</loopDefinitions>"))
-                    {
-                        bLoopDataParse = false;
-                    }
-                    else if(bGrainDataParse == true)
-                    {
-                        if(line.Contains("<startSample>"))
+                        // This chain is separate from the grainData checks, so a grain tag and a loop
+                        // tag on the same line are both seen.
+                        if (line.Contains("<loopDefinitions>"))
                         {
-                            line = line.Replace("<startSample>", "");
-                            line = line.Replace("</startSample>", "");
-                            // Only spaces are stripped, so tabs or other text left on the line
-                            // make the conversion throw.
-                            line = line.Replace(" ", "");
-                            currentStartSample = Convert.ToUInt32(line);
+                            bLoopDataParse = true;
                         }
-                        else if(line.Contains("<pitch>"))
+                        else if (line.Contains("</loopDefinitions>"))
                         {
-                            line = line.Replace("<pitch>", "");
-                            line = line.Replace("</pitch>", "");
-                            line = line.Replace(" ", "");
-                            float pitch = Convert.ToSingle(line);
+                            bLoopDataParse = false;
+                        }
+                        else if(bGrainDataParse == true)
+                        {
+                            if(line.Contains("<startSample>"))
+                            {
+                                line = line.Replace("<startSample>", "");
+                                line = line.Replace("</startSample>", "");
+                                // Only spaces are stripped, so tabs or other text left on the line
+                                // make the conversion throw.
+                                line = line.Replace(" ", "");
+                                currentStartSample = Convert.ToUInt32(line);
+                            }
+                            else if(line.Contains("<pitch>"))
+                            {
+                                line = line.Replace("<pitch>", "");
+                                line = line.Replace("</pitch>", "");
+                                line = line.Replace(" ", "");
+                                float pitch = Convert.ToSingle(line, CultureInfo.InvariantCulture);
 
-                            audGrainData grainData_ = new audGrainData();
-                            // A grain is completed by its pitch line and takes the most recent
-                            // start sample. So startSample must come before pitch, or the grain
-                            // inherits the previous value, or 0 for the first.
-                            grainData_.startSample = currentStartSample;
-                            grainData_.pitch = pitch;
+                                audGrainData grainData_ = new audGrainData();
+                                // A grain is completed by its pitch line and takes the most recent
+                                // start sample. So startSample must come before pitch, or the grain
+                                // inherits the previous value, or 0 for the first.
+                                grainData_.startSample = currentStartSample;
+                                grainData_.pitch = pitch;
 
-                            grainData.Add(grainData_);
+                                grainData.Add(grainData_);
+                            }
                         }
-                    }
-                    else if (bLoopDataParse == true)
-                    {
-                        if (line.Contains("<audLoopDefinition>"))
+                        else if (bLoopDataParse == true)
                         {
-                            // A fresh object is made only at an opening tag. Loops without one
-                            // would share and keep adding to the same object.
-                            currentLoopDefinition = new audLoopDefinition();
-                        }
-                        else if(line.Contains("<int>"))
-                        {
-                            line = line.Replace("<int>", "");
-                            line = line.Replace("</int>", "");
-                            line = line.Replace(" ", "");
-                            currentLoopDefinition.validGrains.Add(Convert.ToInt32(line));
-                        }
-                        else if(line.Contains("<submixIdentifier>"))
-                        {
-                            line = line.Replace("<submixIdentifier>", "");
-                            line = line.Replace("</submixIdentifier>", "");
-                            line = line.Replace(" ", "");
-                            // The loop is identified by the hash of its submix name with spaces
-                            // removed, not by the name itself.
-                            currentLoopDefinition.hashIdentifier = Hash.Generate(line);
-                        }
-                        else if(line.Contains("<playbackOrder>"))
-                        {
-                            line = line.Replace("<playbackOrder>", "");
-                            line = line.Replace("</playbackOrder>", "");
-                            line = line.Replace(" ", "");
+                            if (line.Contains("<audLoopDefinition>"))
+                            {
+                                // A fresh object is made only at an opening tag. Loops without one
+                                // would share and keep adding to the same object.
+                                currentLoopDefinition = new audLoopDefinition();
+                            }
+                            else if(line.Contains("<int>"))
+                            {
+                                line = line.Replace("<int>", "");
+                                line = line.Replace("</int>", "");
+                                line = line.Replace(" ", "");
+                                currentLoopDefinition.validGrains.Add(Convert.ToInt32(line));
+                            }
+                            else if(line.Contains("<submixIdentifier>"))
+                            {
+                                line = line.Replace("<submixIdentifier>", "");
+                                line = line.Replace("</submixIdentifier>", "");
+                                line = line.Replace(" ", "");
+                                // The loop is identified by the hash of its submix name with spaces
+                                // removed, not by the name itself.
+                                currentLoopDefinition.hashIdentifier = Hash.Generate(line);
+                            }
+                            else if(line.Contains("<playbackOrder>"))
+                            {
+                                line = line.Replace("<playbackOrder>", "");
+                                line = line.Replace("</playbackOrder>", "");
+                                line = line.Replace(" ", "");
 
-                            // An unrecognised playback order leaves playbackType unchanged, which
-                            // is 0 for a new definition.
-                            if (line == "Sequential")
-                                currentLoopDefinition.playbackType = 0;
-                            if (line == "Random")
-                                currentLoopDefinition.playbackType = 1;
-                            if (line == "Walk")
-                                currentLoopDefinition.playbackType = 2;
-                            if (line == "Reverse")
-                                currentLoopDefinition.playbackType = 3;
-                            if (line == "Mixed")
-                                currentLoopDefinition.playbackType = 4;
-                        }
-                        else if(line.Contains("</audLoopDefinition>"))
-                        {
-                            // The definition is stored only when its closing tag is reached, so an
-                            // unclosed last definition is dropped.
-                            loopDefinitions.Add(currentLoopDefinition);
+                                // An unrecognised playback order leaves playbackType unchanged, which
+                                // is 0 for a new definition.
+                                if (line == "Sequential")
+                                    currentLoopDefinition.playbackType = 0;
+                                if (line == "Random")
+                                    currentLoopDefinition.playbackType = 1;
+                                if (line == "Walk")
+                                    currentLoopDefinition.playbackType = 2;
+                                if (line == "Reverse")
+                                    currentLoopDefinition.playbackType = 3;
+                                if (line == "Mixed")
+                                    currentLoopDefinition.playbackType = 4;
+                            }
+                            else if(line.Contains("</audLoopDefinition>"))
+                            {
+                                // The definition is stored only when its closing tag is reached, so an
+                                // unclosed last definition is dropped.
+                                loopDefinitions.Add(currentLoopDefinition);
+                            }
                         }
                     }
                 }
-                //Finish parsing granular
-                reader.Close();
+                finally
+                {
+                    //Finish parsing granular
+                    reader.Close();
+                }
 
                 string outputFile = OutputDirectory + Path.GetFileNameWithoutExtension(WaveFile.FileName) + ".GRANULARGRAINS";
                 FileStream granularGrainOutput;

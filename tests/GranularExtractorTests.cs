@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -79,13 +80,23 @@ namespace audGranularExtractor.Tests
         }
 
         [Theory]
-        [InlineData("PC", false)]
-        [InlineData("PS3", true)]
-        public void Extract_WritesGrainsAndLoopsInPlatformByteOrder(string platform, bool bigEndian)
+        [InlineData("PC", false, "en-US")]
+        [InlineData("PS3", true, "en-US")]
+        [InlineData("PC", false, "de-DE")]
+        public void Extract_WritesGrainsAndLoopsInPlatformByteOrder(string platform, bool bigEndian, string culture)
         {
             File.WriteAllText(Path.Combine(folder, "TEST.grn"), Granular);
-
-            Assert.Equal(0, Run(wave, output, platform));
+            // The .grn file's pitches have a decimal point whatever the machine's culture.
+            CultureInfo currentCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                Assert.Equal(0, Run(wave, output, platform));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = currentCulture;
+            }
 
             Assert.Equal(Bytes(GrainWords, false), File.ReadAllBytes(Path.Combine(output, "TEST.GRANULARGRAINS")));
             Assert.Equal(Bytes(LoopWords, bigEndian), File.ReadAllBytes(Path.Combine(output, "TEST.GRANULARLOOPS")));
