@@ -225,9 +225,9 @@ namespace audGranularExtractor
                 granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDefinitions.Count, Platform)));
                 foreach (audLoopDefinition loopDef in loopDefinitions)
                 {
-                    granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDef.playbackType, Platform)));
+                    granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian(loopDef.playbackType, Platform)));
                     granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDef.validGrains.Count, Platform)));
-                    granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDef.hashIdentifier, Platform)));
+                    granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian(loopDef.hashIdentifier, Platform)));
                     for(int gLoop = 0; gLoop < loopDef.validGrains.Count; ++gLoop)
                     {
                         granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDef.validGrains[gLoop], Platform)));
