@@ -111,14 +111,14 @@ namespace audGranularExtractor
                                 line = line.Replace(" ", "");
                                 float pitch = Convert.ToSingle(line, CultureInfo.InvariantCulture);
 
-                                audGrainData grainData_ = new audGrainData();
+                                audGrainData grain = new audGrainData();
                                 // A grain is completed by its pitch line and takes the most recent
                                 // start sample. So startSample must come before pitch, or the grain
                                 // inherits the previous value, or 0 for the first.
-                                grainData_.startSample = currentStartSample;
-                                grainData_.pitch = pitch;
+                                grain.startSample = currentStartSample;
+                                grain.pitch = pitch;
 
-                                grainData.Add(grainData_);
+                                grainData.Add(grain);
                             }
                         }
                         else if (bLoopDataParse == true)
