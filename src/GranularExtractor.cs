@@ -180,61 +180,61 @@ namespace audGranularExtractor
                 }
 
                 string outputFile = OutputDirectory + Path.GetFileNameWithoutExtension(WaveFile.FileName) + ".GRANULARGRAINS";
-                FileStream granularGrainOutput;
+                FileStream granularOutput;
                 // Truncate clears an existing file so no stale bytes from a longer earlier output
                 // remain.
                 if(File.Exists(outputFile))
                 {
-                    granularGrainOutput = new FileStream(outputFile, FileMode.Truncate, FileAccess.Write);
+                    granularOutput = new FileStream(outputFile, FileMode.Truncate, FileAccess.Write);
                 }
                 else
                 {
-                    granularGrainOutput = new FileStream(outputFile, FileMode.CreateNew, FileAccess.Write);                
+                    granularOutput = new FileStream(outputFile, FileMode.CreateNew, FileAccess.Write);                
                 }
-                BinaryWriter granularGrainWriter = new BinaryWriter(granularGrainOutput);
+                BinaryWriter granularWriter = new BinaryWriter(granularOutput);
 
                 // Each grain is 8 bytes: start sample, then pitch bits. There is no count header,
                 // so the reader gets the grain count as file length / 8. For example, 40 bytes
                 // means 5 grains.
                 foreach(audGrainData grain in grainData)
                 {
-                    granularGrainWriter.Write(BitConverter.GetBytes(grain.startSample));
+                    granularWriter.Write(BitConverter.GetBytes(grain.startSample));
                     float_union flo = new float_union();
                     flo.pitchUInt = 0;
                     // Both fields share offset 0, so pitchUInt reads the raw IEEE 754 bits of the
                     // pitch and no numeric conversion takes place.
                     flo.pitchFloat = grain.pitch;
-                    granularGrainWriter.Write(BitConverter.GetBytes(flo.pitchUInt));
+                    granularWriter.Write(BitConverter.GetBytes(flo.pitchUInt));
                 }
-                granularGrainWriter.Close();
-                granularGrainOutput.Close();
+                granularWriter.Close();
+                granularOutput.Close();
 
                 outputFile = OutputDirectory + Path.GetFileNameWithoutExtension(WaveFile.FileName) + ".GRANULARLOOPS";
                 if (File.Exists(outputFile))
                 {
-                    granularGrainOutput = new FileStream(outputFile, FileMode.Truncate, FileAccess.Write);
+                    granularOutput = new FileStream(outputFile, FileMode.Truncate, FileAccess.Write);
                 }
                 else
                 {
-                    granularGrainOutput = new FileStream(outputFile, FileMode.CreateNew, FileAccess.Write);
+                    granularOutput = new FileStream(outputFile, FileMode.CreateNew, FileAccess.Write);
                 }
-                granularGrainWriter = new BinaryWriter(granularGrainOutput);
+                granularWriter = new BinaryWriter(granularOutput);
                 // The loop file starts with the loop count. Each loop then has playback type,
                 // grain count, hash and the grain indices, all 4-byte words in platform byte
                 // order. One loop with 3 grains takes 4 + 12 + 12 = 28 bytes.
-                granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDefinitions.Count, Platform)));
+                granularWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDefinitions.Count, Platform)));
                 foreach (audLoopDefinition loopDef in loopDefinitions)
                 {
-                    granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian(loopDef.playbackType, Platform)));
-                    granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDef.validGrains.Count, Platform)));
-                    granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian(loopDef.hashIdentifier, Platform)));
+                    granularWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian(loopDef.playbackType, Platform)));
+                    granularWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDef.validGrains.Count, Platform)));
+                    granularWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian(loopDef.hashIdentifier, Platform)));
                     for(int gLoop = 0; gLoop < loopDef.validGrains.Count; ++gLoop)
                     {
-                        granularGrainWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDef.validGrains[gLoop], Platform)));
+                        granularWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)loopDef.validGrains[gLoop], Platform)));
                     }
                 }
-                granularGrainWriter.Close();
-                granularGrainOutput.Close();
+                granularWriter.Close();
+                granularOutput.Close();
             }
         }
 
